@@ -136,7 +136,7 @@ namespace PCHealthCheck.Core
         }
 
         /// <summary>The nearest ancestor that is recognisably a tool-owned helper.</summary>
-        private static ProcRole HelperAncestor(ProcInfo p, ProcessSnapshot snap, Landscape land)
+        internal static ProcRole HelperAncestor(ProcInfo p, ProcessSnapshot snap, Landscape land)
         {
             HashSet<int> seen = new HashSet<int>();
             ProcInfo cur = snap.VerifiedParent(p);

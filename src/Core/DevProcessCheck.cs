@@ -159,7 +159,7 @@ namespace PCHealthCheck.Core
                     // Only servers and previews whose working copy has a matching launcher kind
                     // get the Attention rating. Test runs and type checks finish on their own, so
                     // they stay Info.
-                    if ((g.Kind == DevKind.NextDev || g.Kind == DevKind.Preview) && HasLauncherFor(ctx, g))
+                    if ((g.Kind == DevKind.DevServer || g.Kind == DevKind.Preview) && HasLauncherFor(ctx, g))
                     {
                         f = ctx.New(this, Key(g), subject + " is running without the cleanup launcher", FindingStatus.Attention, Severity.Low);
                         f.Summary = "Active work (" + size + "). " + g.OwnerNote + ". It is not owned by a launcher, so it would " +
@@ -171,7 +171,7 @@ namespace PCHealthCheck.Core
                     {
                         f = ctx.New(this, Key(g), subject + " is running", FindingStatus.Info, Severity.None);
                         f.Summary = "Active work (" + size + "). " + g.OwnerNote + ". " +
-                                    (g.Kind == DevKind.NextDev || g.Kind == DevKind.Preview
+                                    (g.Kind == DevKind.DevServer || g.Kind == DevKind.Preview
                                         ? "It is running normally and is left alone."
                                         : "Test runs and type checks finish on their own and are left alone.");
                         f.NextStep = "Nothing needed.";
@@ -204,7 +204,7 @@ namespace PCHealthCheck.Core
 
             // The three numbered verification lines, followed by a blank separator line, appear
             // only for Next.js dev servers and previews.
-            if (g.Kind == DevKind.NextDev || g.Kind == DevKind.Preview)
+            if (g.Kind == DevKind.DevServer || g.Kind == DevKind.Preview)
             {
                 bool srv;
                 f.Evidence.Add("1. Cleanup source verified: " + SourceStatus(ctx, g, out srv));
@@ -275,7 +275,7 @@ namespace PCHealthCheck.Core
             WorktreeReport wt = ctx.ReportFor(g.Worktree);
             if (wt == null)
                 return "UNKNOWN - this working copy was not inspected in this check.";
-            if (wt.State != WorktreeState.Clean)
+            if (wt.State != WtState.Verified)
                 return "NO - " + g.Worktree.ShortName + " reads as \"" + wt.StateLabel + "\".";
             // The launcher starts project code; if a launcher file on disk was changed after this session
             // began, the running session may not be the verified version.

@@ -279,7 +279,7 @@ namespace PCHealthCheck.Core {
                 // --- re-classify from a fresh snapshot ---
                 ProcessSnapshot snap = Reader.Take();
                 List<PortEntry> ports = Ports.Listeners();
-                DevLandscape now = DevLandscape.Analyze(snap, ports, Worktrees(), Rules, Inspector, Records);
+                Landscape now = DevLandscape.Analyze(snap, ports, Worktrees(), Rules, Inspector, Records);
                 // The reviewed root is matched by PID and creation time, so a tree whose root PID
                 // was reused does not qualify.
                 DevGroup g = now.Groups.FirstOrDefault(delegate(DevGroup x) { return x.Root.Pid == t.Root.Pid && x.Root.CreateFileTime == t.Root.CreateFileTime; });
