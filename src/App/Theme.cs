@@ -220,13 +220,13 @@ namespace PCHealthCheck.App
             return text.Replace("\r\n", "\n").Replace("\n", "\r\n");
         }
 
-        // Layout values are given for 96 DPI; scale them by the control's
-        // actual device DPI so high-DPI displays keep the same proportions.
+        // Layout values are given for 96 DPI; scale them by the DPI the control
+        // draws at, so high-DPI displays keep the same proportions.
         public static int Scale(Control c, int pixels)
         {
             // Example: 58 px at 144 DPI is 58 × 1.5 = 87 px. Rounding, not truncation, avoids
             // losing a pixel at fractional scales.
-            return (int)Math.Round(pixels * (c.DeviceDpi / 96.0));
+            using (Graphics g = c.CreateGraphics()) return (int)Math.Round(pixels * (g.DpiX / 96.0));
         }
 
         public static void TryCopy(IWin32Window owner, string text)
