@@ -325,7 +325,7 @@ namespace PCHealthCheck.Core
                     return;
                 }
                 // Only a verified job with kill-on-close counts as managed. A missing or
-                // unverified job falls through to Uncertain.
+                // unverified job leaves the ownership unverified.
                 bool managed = g.Job != null && g.Job.Verified && g.Job.KillOnClose;
                 if (g.Job != null && g.Job.Verified && !g.Job.KillOnClose)
                     g.Reasons.Add("The launcher's Job Object does not have kill-on-close set.");
@@ -337,9 +337,9 @@ namespace PCHealthCheck.Core
                     g.Reasons.Add("The launcher is still running although the command that started it has ended; the launcher normally stops its tree in that case.");
                     return;
                 }
-                // This point is reached only with a live owner, yet the group is still judged
-                // leftover when the job would close the whole tree.
-                g.Class = managed ? GroupClass.LeftoverVerified : GroupClass.Uncertain;
+                // This point is reached only with a live owner, so the session is active: it is
+                // verified when its job is, and otherwise its ownership could not be checked.
+                g.Class = managed ? GroupClass.ActiveManagedVerified : GroupClass.ActiveManagedUnverified;
                 if (!managed && g.Job != null && g.Job.Reason != null) g.Reasons.Add(g.Job.Reason);
                 return;
             }
