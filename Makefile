@@ -14,8 +14,7 @@ export MONO_IOMAP := all
 .PHONY: all build test run stubs
 all: build
 
--include stubs/stubs.mk
-stubs:
+include stubs/stubs.mk
 
 build:
 	dotnet build PCHealthCheck.sln -c $(CONFIG) -nologo -v q

@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using System.Text;
 using PCHealthCheck.Core;
 using Xunit;
@@ -21,7 +24,7 @@ namespace PCHealthCheck.Tests
                     new Dictionary<string, object> { { "name", @"^node\.exe$" }, { "commandLine", "server\\.js" }, { "role", "NextServer" } } } },
                 { "launchers", new List<object> { new Dictionary<string, object> {
                     { "id", "demo-dev" }, { "label", "Demo dev server" }, { "kind", "DevServer" },
-                    { "launcherRole", "NpmRunDev" }, { "workerRole", "NextServer" } } } }
+                    { "launcherRole", "NpmRunDev" }, { "workerRole", "NextServer" }, { "stopEvent", "Local\\DemoDevStop-{0}" } } } }
             };
             return CleanupReference.Build(Json.Parse(Json.Write(Pack.Manifest("demo", process), false)), path => Encoding.UTF8.GetBytes(Pack.Reviewed));
         }
@@ -113,6 +116,98 @@ namespace PCHealthCheck.Tests
             Finding foreign = Check(Session(true), mixed).Single();
             Assert.Empty(foreign.Actions);
             Assert.Contains(foreign.Evidence, e => e.Contains("bash.exe PID 100 (not a development program)"));
+        }
+    }
+
+    /// <summary>Stopping a managed session: its job is verified again and ended only when it holds development work alone.</summary>
+    public class ManagedStopTests
+    {
+        sealed class OwnedJob : JobInspector
+        {
+            public SafeKernelHandle Job;
+            public int Worker;
+            public override SafeKernelHandle OpenOwnedJob(ProcIdentity launcher, ProcIdentity worker, out JobEvidence evidence)
+            {
+                evidence = new JobEvidence { Verified = true, KillOnClose = true, ProcessIds = { Worker }, Reason = "the test's job" };
+                return new SafeKernelHandle(Job.DangerousGetHandle(), false);
+            }
+        }
+
+        sealed class CountingOps : ProcessOps
+        {
+            public int JobsEnded;
+            public override bool TerminateJob(SafeKernelHandle job, out string error) { JobsEnded++; return base.TerminateJob(job, out error); }
+        }
+
+        sealed class NoStopSignal : LaunchRecords
+        {
+            public List<string> Signalled = new List<string>();
+            public override bool SignalEvent(string name, out string error) { Signalled.Add(name); error = "no stop signal here."; return false; }
+        }
+
+        /// <summary>A shell standing in for the launcher, its worker in a job made here, and the stop.</summary>
+        static ActionResult Stop(string worker, CountingOps ops, NoStopSignal records, out ProcIdentity workerId)
+        {
+            Process launcher = Processes.Start("sh", "-c \"" + worker + "; true\"");
+            ProcInfo w = Processes.Await(p => p.ParentPid == launcher.Id);
+            workerId = w.Identity;
+            using (SafeKernelHandle job = ops.CreateContainmentJob())
+            {
+                string error;
+                using (SafeKernelHandle h = ops.OpenVerified(w.Identity, ProcessOps.ControlAccess | Native.PROCESS_SET_QUOTA, out error))
+                    Assert.True(ops.AssignToJob(job, h), error);
+                var rules = RoleRules.Default();
+                rules.AddPack(ManagedSessionTests.LauncherPack());
+                var stopper = new ProcessStopper
+                {
+                    Inspector = new OwnedJob { Job = job, Worker = w.Pid }, Ops = ops, Records = records, Rules = rules,
+                    ForcedWaitMs = 5000, LauncherExitWaitMs = 5000
+                };
+                ProcInfo l = new ProcessReader().Take().ByPid[launcher.Id];
+                var target = new ManagedStopTarget
+                {
+                    ProfileId = "demo-dev", Label = "demo dev server", ProjectPath = Environment.CurrentDirectory,
+                    Launcher = l.Identity, Worker = w.Identity, Members = { w.Identity }
+                };
+                return stopper.StopManaged(target, CancellationToken.None);
+            }
+        }
+
+        [Fact]
+        public void AJobHoldingOtherWorkIsLeftAlone()
+        {
+            var ops = new CountingOps();
+            ProcIdentity worker = null;
+            try
+            {
+                ActionResult r = Stop("sleep 60", ops, new NoStopSignal(), out worker);
+                Assert.Equal(ActionOutcome.Refused, r.Outcome);
+                Assert.Contains("is not a development process", r.Headline);
+                Assert.Equal(0, ops.JobsEnded);
+                Assert.True(Processes.Running(worker));
+            }
+            finally { if (worker != null) Processes.Kill(worker.Pid); }
+        }
+
+        [Fact]
+        public void ACleanJobIsEndedAndTheResultSaysWhatWasVerified()
+        {
+            var ops = new CountingOps();
+            var records = new NoStopSignal();
+            ProcIdentity worker = null;
+            try
+            {
+                ActionResult r = Stop("node -e 'setTimeout(function(){}, 60000)'", ops, records, out worker);
+                Assert.Equal(ActionOutcome.Success, r.Outcome);
+                Assert.Equal(1, ops.JobsEnded);
+                Assert.Single(records.Signalled);
+                Assert.False(r.OrderlyStop);
+                Assert.Contains("All 1 pinned process(es) have exited.", r.Verification);
+                Assert.Contains("The job reports 0 active processes.", r.Verification);
+                Assert.Contains("The launcher finished on its own.", r.Verification);
+                Assert.False(Processes.Running(worker));
+            }
+            finally { if (worker != null) Processes.Kill(worker.Pid); }
         }
     }
 }

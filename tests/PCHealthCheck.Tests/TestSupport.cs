@@ -2,7 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Diagnostics;
+using System.Threading;
 using PCHealthCheck.Core;
+using Xunit;
+
+// The system tests start and stop real processes and share one history of process counters.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PCHealthCheck.Tests
 {
@@ -18,6 +24,42 @@ namespace PCHealthCheck.Tests
         public void Dispose()
         {
             try { Directory.Delete(Path, true); } catch (Exception) { }
+        }
+    }
+
+    /// <summary>Real processes for the tests that run on this machine's process list.</summary>
+    static class Processes
+    {
+        public static Process Start(string file, string arguments, string folder = null)
+        {
+            var psi = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            if (folder != null) psi.WorkingDirectory = folder;
+            return Process.Start(psi);
+        }
+
+        /// <summary>Waits up to ten seconds for a process the snapshot shows.</summary>
+        public static ProcInfo Await(Func<ProcInfo, bool> test)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                foreach (ProcInfo p in new ProcessReader().Take().All) if (test(p)) return p;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("The process did not appear.");
+        }
+
+        /// <summary>Asked as the stop actions ask it: an ended process that is not yet reaped has ended.</summary>
+        public static bool Running(ProcIdentity id)
+        {
+            var ops = new ProcessOps();
+            string error;
+            using (SafeKernelHandle h = ops.OpenVerified(id, ProcessOps.WatchAccess, out error))
+                return h != null && !ops.HasExited(h);
+        }
+
+        public static void Kill(int pid)
+        {
+            try { Process.GetProcessById(pid).Kill(); } catch (Exception) { }
         }
     }
 
