@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using PCHealthCheck.Core;
 using Xunit;
 
@@ -78,6 +79,42 @@ namespace PCHealthCheck.Tests
             Assert.False(PathUtil.IsInside(root, app));
             Assert.True(PathUtil.Same(app.ToUpperInvariant(), app + Path.DirectorySeparatorChar));
             Assert.Null(PathUtil.Normalize("  "));
+        }
+
+        [Fact]
+        public void SecretsAreRemovedFromCommandLines()
+        {
+            string shown = Redactor.CommandLine("node server.js --api-key=abc123 --token xyz DB_PASSWORD=hunter2 https://me:pw@example.org/repo -H \"Authorization: Bearer eyJhbGci\" --port 3000", 400);
+            foreach (string secret in new[] { "abc123", "xyz", "hunter2", "me:pw", "eyJhbGci" }) Assert.DoesNotContain(secret, shown);
+            Assert.Contains("--port 3000", shown);
+            Assert.Equal(20, Redactor.CommandLine(new string('a', 50), 20).Length);
+        }
+
+        static ProcInfo Proc(int pid, int parent, string name, string cmd, long privateBytes)
+        {
+            return new ProcInfo { Pid = pid, ParentPid = parent, SessionId = 1, Name = name, CommandLine = cmd, Accessible = true,
+                                  CreateFileTime = Boot.ToFileTimeUtc() + pid, PrivateWorkingSet = privateBytes, WorkingSet = 2 * privateBytes };
+        }
+
+        [Fact]
+        public void MemoryUsersAreCountedOnceInTheirFamily()
+        {
+            var snap = new ProcessSnapshot { CurrentSessionId = 1 };
+            snap.Add(Proc(10, 0, "node.exe", "node /app/node_modules/next/dist/bin/next dev", 300));
+            snap.Add(Proc(11, 10, "node.exe", "node /app/node_modules/next/dist/server/lib/start-server.js", 200));
+            snap.Add(Proc(20, 0, "claude.exe", "claude", 100));
+            snap.Add(Proc(21, 20, "python.exe", "python tool.py", 50));
+            snap.Add(Proc(30, 0, "chrome.exe", "chrome", 150));
+            snap.Add(Proc(31, 30, "chrome.exe", "chrome --type=renderer", 150));
+            snap.Add(Proc(40, 0, "svchost.exe", "svchost", 10));
+            Landscape land = DevLandscape.Analyze(snap, null, null, RoleRules.Default(), null, null);
+
+            List<ConsumerGroup> groups = MemoryConsumers.Group(land);
+
+            Assert.Equal(new[] { "Development server in project not established", "Browsers", "Claude app", "svchost.exe" }, groups.Select(g => g.Label).ToArray());
+            Assert.Equal(new[] { 2, 2, 2, 1 }, groups.Select(g => g.Count).ToArray());
+            Assert.Equal(new long[] { 500, 300, 150, 10 }, groups.Select(g => g.PrivateWorkingSet).ToArray());
+            Assert.Equal(1000, groups[0].WorkingSet);
         }
     }
 }
