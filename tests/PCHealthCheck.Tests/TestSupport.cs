@@ -32,7 +32,7 @@ namespace PCHealthCheck.Tests
     {
         public static Process Start(string file, string arguments, string folder = null)
         {
-            var psi = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            var psi = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             if (folder != null) psi.WorkingDirectory = folder;
             return Process.Start(psi);
         }
