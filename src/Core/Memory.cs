@@ -80,17 +80,18 @@ namespace PCHealthCheck.Core
             long uptimeMs = (long)Native.GetTickCount64();
             DateTime now = DateTime.UtcNow;
             long page = (long)info.PageSize.ToUInt64();
+            Func<UIntPtr, long> bytes = pages => (long)pages.ToUInt64() * page;
             return new MemorySample
             {
                 TakenUtc = now,
-                TotalPhysical = (long)info.PhysicalTotal.ToUInt64() * page,
-                AvailablePhysical = (long)info.PhysicalAvailable.ToUInt64() * page,
-                CommitTotal = (long)info.CommitTotal.ToUInt64() * page,
-                CommitLimit = (long)info.CommitLimit.ToUInt64() * page,
-                CommitPeak = (long)info.CommitPeak.ToUInt64() * page,
-                SystemCache = (long)info.SystemCache.ToUInt64() * page,
-                KernelPaged = (long)info.KernelPaged.ToUInt64() * page,
-                KernelNonpaged = (long)info.KernelNonpaged.ToUInt64() * page,
+                TotalPhysical = bytes(info.PhysicalTotal),
+                AvailablePhysical = bytes(info.PhysicalAvailable),
+                CommitTotal = bytes(info.CommitTotal),
+                CommitLimit = bytes(info.CommitLimit),
+                CommitPeak = bytes(info.CommitPeak),
+                SystemCache = bytes(info.SystemCache),
+                KernelPaged = bytes(info.KernelPaged),
+                KernelNonpaged = bytes(info.KernelNonpaged),
                 ProcessCount = info.ProcessCount,
                 ThreadCount = info.ThreadCount,
                 HandleCount = info.HandleCount,

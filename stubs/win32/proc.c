@@ -232,15 +232,20 @@ static int is_process(int pid) {
     return s != NULL && tgid == pid;
 }
 
-static unsigned session_of(const pstat_t *st) {
+/* status: the process's /proc/<pid>/status text when the caller has it already, else NULL. */
+static unsigned session_of(const pstat_t *st, const char *status) {
     if (st->pid == 1 || is_kernel_thread(st)) return 0;
     char path[64];
-    snprintf(path, sizeof path, "/proc/%d/status", st->pid);
-    char *s = read_file(path, NULL);
-    char *p = s ? strstr(s, "\nUid:") : NULL;
+    char *own = NULL;
+    if (!status) {
+        snprintf(path, sizeof path, "/proc/%d/status", st->pid);
+        status = own = read_file(path, NULL);
+    }
+    const char *p = status ? strstr(status, "\nUid:") : NULL;
     unsigned uid;
-    if (p && sscanf(p + 5, "%u", &uid) == 1) { free(s); return 1 + uid; }
-    free(s);
+    int found = p && sscanf(p + 5, "%u", &uid) == 1;
+    free(own);
+    if (found) return 1 + uid;
     struct stat sb;
     snprintf(path, sizeof path, "/proc/%d", st->pid);
     return stat(path, &sb) == 0 ? 1 + (unsigned)sb.st_uid : 0;
@@ -445,7 +450,7 @@ EXPORT uint32_t WaitForSingleObject(HANDLE h, uint32_t ms) {
 EXPORT BOOL ProcessIdToSessionId(uint32_t pid, uint32_t *session) {
     pstat_t st;
     if (read_stat((int)pid, &st) != 0 || !is_process((int)pid) || !session) { errno = ERROR_INVALID_PARAMETER; return 0; }
-    *session = session_of(&st);
+    *session = session_of(&st, NULL);
     return 1;
 }
 
@@ -510,10 +515,10 @@ EXPORT int32_t NtQuerySystemInformation(int32_t kind, void *buffer, uint32_t len
         sysproc_t *sp = &list[n++];
         memset(sp, 0, sizeof *sp);
         sp->st = st;
-        sp->session = session_of(&st);
         char path[64];
         snprintf(path, sizeof path, "/proc/%d/status", pid);
         char *s = read_file(path, NULL);
+        sp->session = session_of(&st, s);
         sp->rss = status_kb(s, "\nVmRSS:");
         sp->anon = status_kb(s, "\nRssAnon:");
         sp->swap = status_kb(s, "\nVmSwap:");
@@ -575,7 +580,7 @@ EXPORT int32_t NtQuerySystemInformation(int32_t kind, void *buffer, uint32_t len
 /* ---------------------------------------------------------------- per-process queries */
 
 /* The fake PEB: addresses no user-space mapping can have (above 2^48), each one naming what
- * a read there answers. Reads elsewhere go to the process's real memory (/proc/<pid>/mem). */
+ * a read there answers. Nothing else is readable. */
 #define FAKE_BASE    0x00FE000000000000ULL
 #define FAKE_END     0x00FF000000000000ULL
 #define FAKE_PEB     (FAKE_BASE + 0x1000)
@@ -766,19 +771,6 @@ EXPORT BOOL ReadProcessMemory(HANDLE h, const void *address, void *buffer, size_
         if (n < size) { errno = n ? ERROR_PARTIAL_COPY : ERROR_NOACCESS; return 0; }
         return 1;
     }
-    char path[64];
-    snprintf(path, sizeof path, "/proc/%d/mem", ref.pid);
-    int fd = open(path, O_RDONLY | O_CLOEXEC);
-    if (fd < 0) { errno = (errno == EACCES || errno == EPERM) ? ERROR_ACCESS_DENIED : ERROR_PARTIAL_COPY; return 0; }
-    size_t got = 0;
-    while (got < size) {
-        ssize_t r = pread(fd, (char *)buffer + got, size - got, (off_t)(a + got));
-        if (r < 0 && errno == EINTR) continue;
-        if (r <= 0) break;
-        got += (size_t)r;
-    }
-    close(fd);
-    if (read_out) *read_out = got;
-    if (got < size) { errno = got ? ERROR_PARTIAL_COPY : ERROR_NOACCESS; return 0; }
-    return 1;
+    errno = ERROR_NOACCESS;   /* the code reads only the current-directory path through the PEB */
+    return 0;
 }
