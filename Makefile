@@ -8,7 +8,7 @@ XUNIT := $(NUGET_PACKAGES)/xunit.runner.console/2.9.3/tools/net48/xunit.console.
 # The stand-ins for Windows (stubs/): the output folders that get the Windows DLL stand-in, and
 # git.exe and explorer.exe found on PATH, also in the ';'-separated form the program reads.
 STUB_DIRS := $(APP_OUT) $(TEST_OUT)
-export PATH := $(CURDIR)/stubs/bin:$(PATH);$(CURDIR)/stubs/bin
+export PATH := $(CURDIR)/stubs/bin:$(PATH):;$(CURDIR)/stubs/bin
 export MONO_IOMAP := all
 
 .PHONY: all build test run stubs

@@ -95,12 +95,14 @@ namespace PCHealthCheck.App
             results.ShowMessage("Starting the check...");
             var progress = new Progress<ScanProgress>(p => { if (running != null && !IsDisposed) results.ShowMessage(p.Message); });
             ScanResult scan = null;
+            Exception failure = null;
             try
             {
                 scan = await Task.Run(() => engine.RunScan(progress, token));
             }
             catch (Exception ex)
             {
+                failure = ex;
                 Log.Write("The check failed: " + ex);
             }
             running.Dispose();
@@ -109,7 +111,8 @@ namespace PCHealthCheck.App
             UpdateButtons();
             if (scan == null)
             {
-                results.ShowMessage("The check did not run: another operation is still running. Try again when it has finished.");
+                results.ShowMessage(failure != null ? "The check failed: " + failure.Message + " The details are in the log."
+                    : "The check did not run: another operation is still running. Try again when it has finished.");
                 return;
             }
             headline.Text = scan.Headline;

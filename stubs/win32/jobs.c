@@ -469,13 +469,6 @@ EXPORT BOOL SetInformationJobObject(HANDLE job, int32_t kind, const void *data, 
 
 /* The job a query names: a job handle this process holds, or NULL for the job this process
  * is in. */
-static job_t *query_job(reg_t *r, HANDLE job) {
-    if (job) return own_job(r, job);
-    pref_t self = self_ref();
-    for (int i = 0; i < r->nj; i++) if (is_member(r, &r->j[i], self)) return &r->j[i];
-    return NULL;
-}
-
 static void put32(unsigned char *b, size_t off, uint32_t v) { memcpy(b + off, &v, 4); }
 static void put64(unsigned char *b, size_t off, uint64_t v) { memcpy(b + off, &v, 8); }
 
@@ -483,7 +476,7 @@ EXPORT BOOL QueryInformationJobObject(HANDLE job, int32_t kind, void *data, int3
     reg_t r;
     if (returned) *returned = 0;
     if (reg_open(&r) < 0) return 0;
-    job_t *j = query_job(&r, job);
+    job_t *j = own_job(&r, job);
     unsigned char *b = data;
     BOOL ok = 0;
     if (!j) errno = ERROR_INVALID_HANDLE;

@@ -1,5 +1,5 @@
 /* Stands in for Windows on Linux: iphlpapi.dll's GetExtendedTcpTable, read from /proc/net/tcp
- * and /proc/net/tcp6. The owning pid of each socket is found through its inode among the
+ * and /proc/net/tcp6; only the unsorted owner-pid table of listening sockets. The owning pid of each socket is found through its inode among the
  * /proc/<pid>/fd links (the earliest-started holder when a socket is shared); 0 when no
  * readable process holds it. Rows are laid out as MIB_TCPTABLE_OWNER_PID (24-byte rows) and
  * MIB_TCP6TABLE_OWNER_PID (56-byte rows) after a 4-byte count, addresses and ports in network
@@ -18,9 +18,7 @@
 
 #define AF_INET_WIN  2
 #define AF_INET6_WIN 23
-#define TCP_TABLE_OWNER_PID_LISTENER    3
-#define TCP_TABLE_OWNER_PID_CONNECTIONS 4
-#define TCP_TABLE_OWNER_PID_ALL         5
+#define TCP_TABLE_OWNER_PID_LISTENER 3
 #define MIB_TCP_STATE_LISTEN 2
 
 typedef struct {
@@ -37,7 +35,7 @@ static unsigned mib_state(unsigned linux_state) {
     return linux_state < sizeof map / sizeof map[0] ? map[linux_state] : 12 /* DELETE_TCB */;
 }
 
-static int read_rows(int v6, int table_class, tcprow_t **out) {
+static int read_rows(int v6, tcprow_t **out) {
     FILE *f = fopen(v6 ? "/proc/net/tcp6" : "/proc/net/tcp", "re");
     *out = NULL;
     if (!f) return 0;
@@ -51,8 +49,7 @@ static int read_rows(int v6, int table_class, tcprow_t **out) {
         if (sscanf(line, " %*d: %32[0-9A-Fa-f]:%x %32[0-9A-Fa-f]:%x %x %*s %*s %*s %*u %*u %lu",
                    la, &lp, ra, &rp, &st, &inode) != 6) continue;
         unsigned ms = mib_state(st);
-        if (table_class == TCP_TABLE_OWNER_PID_LISTENER && ms != MIB_TCP_STATE_LISTEN) continue;
-        if (table_class == TCP_TABLE_OWNER_PID_CONNECTIONS && ms == MIB_TCP_STATE_LISTEN) continue;
+        if (ms != MIB_TCP_STATE_LISTEN) continue;
         if (n == cap) {
             cap = cap ? cap * 2 : 64;
             tcprow_t *nr = realloc(*out, (size_t)cap * sizeof **out);
@@ -113,38 +110,17 @@ static void find_owners(tcprow_t *rows, int n) {
     free(best);
 }
 
-static int row_cmp4(const void *a, const void *b) {
-    const tcprow_t *x = a, *y = b;
-    uint32_t xa = ntohl(x->local[0]), ya = ntohl(y->local[0]);
-    if (xa != ya) return xa < ya ? -1 : 1;
-    if (x->lport != y->lport) return x->lport < y->lport ? -1 : 1;
-    uint32_t xr = ntohl(x->remote[0]), yr = ntohl(y->remote[0]);
-    if (xr != yr) return xr < yr ? -1 : 1;
-    return (int)x->rport - (int)y->rport;
-}
-
-static int row_cmp6(const void *a, const void *b) {
-    const tcprow_t *x = a, *y = b;
-    int c = memcmp(x->local, y->local, 16);
-    if (c) return c;
-    if (x->lport != y->lport) return x->lport < y->lport ? -1 : 1;
-    c = memcmp(x->remote, y->remote, 16);
-    if (c) return c;
-    return (int)x->rport - (int)y->rport;
-}
-
 static uint32_t net_port(unsigned port) { return (uint32_t)htons((uint16_t)port); }
 
 EXPORT uint32_t GetExtendedTcpTable(void *table, uint32_t *size, BOOL sort, uint32_t family, int32_t table_class, uint32_t reserved) {
     (void)reserved;
-    if (!size || (family != AF_INET_WIN && family != AF_INET6_WIN)
-        || table_class < TCP_TABLE_OWNER_PID_LISTENER || table_class > TCP_TABLE_OWNER_PID_ALL) {
+    if (!size || (family != AF_INET_WIN && family != AF_INET6_WIN) || sort || table_class != TCP_TABLE_OWNER_PID_LISTENER) {
         errno = ERROR_INVALID_PARAMETER;
         return ERROR_INVALID_PARAMETER;
     }
     int v6 = family == AF_INET6_WIN;
     tcprow_t *rows;
-    int n = read_rows(v6, table_class, &rows);
+    int n = read_rows(v6, &rows);
     size_t row_size = v6 ? 56 : 24;
     uint32_t need = (uint32_t)(4 + row_size * (size_t)n);
     if (!table || *size < need) {
@@ -154,7 +130,6 @@ EXPORT uint32_t GetExtendedTcpTable(void *table, uint32_t *size, BOOL sort, uint
         return ERROR_INSUFFICIENT_BUFFER;
     }
     find_owners(rows, n);
-    if (sort && n > 1) qsort(rows, (size_t)n, sizeof *rows, v6 ? row_cmp6 : row_cmp4);
     unsigned char *b = table;
     uint32_t count = (uint32_t)n;
     memcpy(b, &count, 4);
