@@ -1,6 +1,7 @@
 /* Stands in for Windows on Linux: the shared declarations of libwin32stub.so, the library
- * that replaces kernel32.dll, ntdll.dll, psapi.dll and iphlpapi.dll for PC Health Check
- * running under Mono. Every answer is read from this machine's /proc; nothing is canned. */
+ * that replaces kernel32.dll, ntdll.dll, psapi.dll, iphlpapi.dll and user32.dll for PC Health
+ * Check running under Mono. Every answer is read from this machine's /proc or its X display;
+ * nothing is canned. */
 #ifndef WIN32STUB_H
 #define WIN32STUB_H
 
@@ -91,7 +92,8 @@ EXPORT int32_t  NtQuerySystemInformation(int32_t kind, void *buffer, uint32_t le
 EXPORT int32_t  NtQueryInformationProcess(HANDLE h, int32_t kind, void *buffer, uint32_t length, uint32_t *returned);
 EXPORT int32_t  NtQueryObject(HANDLE h, int32_t kind, void *buffer, uint32_t length, uint32_t *returned);
 EXPORT uint32_t GetExtendedTcpTable(void *table, uint32_t *size, BOOL sort, uint32_t family, int32_t table_class, uint32_t reserved);
-/* GetPerformanceInfo (psapi) is declared with its struct in perf.c. */
+/* GetPerformanceInfo (psapi) is declared with its struct in perf.c; EnumWindows,
+ * IsWindowVisible and GetWindowThreadProcessId (user32) with the callback type in user32.c. */
 
 /* proc.c */
 int  read_stat(int pid, pstat_t *st);                  /* 0, or -1 when there is no such pid */

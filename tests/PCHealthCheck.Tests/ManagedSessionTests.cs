@@ -29,13 +29,13 @@ namespace PCHealthCheck.Tests
             return CleanupReference.Build(Json.Parse(Json.Write(Pack.Manifest("demo", process), false)), path => Encoding.UTF8.GetBytes(Pack.Reviewed));
         }
 
-        sealed class Reader : ProcessReader
+        internal sealed class Reader : ProcessReader
         {
             public ProcessSnapshot Snapshot;
             public override ProcessSnapshot Take() { return Snapshot; }
         }
 
-        sealed class NoPorts : PortReader
+        internal sealed class NoPorts : PortReader
         {
             public override List<PortEntry> Listeners() { return new List<PortEntry>(); }
         }

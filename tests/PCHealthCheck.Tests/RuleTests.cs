@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PCHealthCheck.Tests
 {
-    /// <summary>The shared rules the checks rest on: pool verdicts, JSON, times and paths.</summary>
+    /// <summary>The shared rules the checks rest on: pool verdicts, JSON, times, paths and leftover trees.</summary>
     public class RuleTests
     {
         const long Gib = 1024L * 1024 * 1024;
@@ -115,6 +115,39 @@ namespace PCHealthCheck.Tests
             Assert.Equal(new[] { 2, 2, 2, 1 }, groups.Select(g => g.Count).ToArray());
             Assert.Equal(new long[] { 500, 300, 150, 10 }, groups.Select(g => g.PrivateWorkingSet).ToArray());
             Assert.Equal(1000, groups[0].WorkingSet);
+        }
+    
+
+        /// <summary>The finding for a snapshot's one dev group, its tree in a registered working copy.</summary>
+        static Finding DevGroup(ProcessSnapshot snap)
+        {
+            var ctx = new ScanContext
+            {
+                Reader = new ManagedSessionTests.Reader { Snapshot = snap }, PortReader = new ManagedSessionTests.NoPorts(),
+                Worktrees = { new WorktreeRef { ProjectName = "app", Path = "/projects/app", MainPath = "/projects/app", IsMain = true } }
+            };
+            var findings = new List<Finding>();
+            new DevProcessCheck().Run(ctx, findings);
+            return findings.Single();
+        }
+
+        [Fact]
+        public void ATreeWithAVisibleWindowIsNeverTakenForALeftover()
+        {
+            // A `next dev` server whose starting shell (PID 100) has ended, started long enough ago.
+            var snap = new ProcessSnapshot { CurrentSessionId = 1, TakenUtc = Boot.AddMinutes(10) };
+            ProcInfo server = Proc(300, 100, "node.exe", "node node_modules/next/dist/bin/next dev", 1 << 20);
+            snap.Add(server);
+            ProcessSnapshot.SetCwd(server, "/projects/app");
+            Finding leftover = DevGroup(snap);
+            Assert.Equal("LeftoverVerified", leftover.Data["classification"]);
+            Assert.Equal(ProcessStopper.StopLeftoverId, leftover.Actions.Single().RepairId);
+
+            snap.VisibleWindowPids.Add(300);
+            Finding windowed = DevGroup(snap);
+            Assert.Equal("Uncertain", windowed.Data["classification"]);
+            Assert.Contains("node.exe PID 300 has a visible window on the desktop, so it may be in use", windowed.Summary);
+            Assert.Empty(windowed.Actions);
         }
     }
 }
