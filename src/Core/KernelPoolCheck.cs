@@ -15,10 +15,7 @@ namespace PCHealthCheck.Core
             MemorySample s = ctx.Probe.Read();
             try
             {
-                s.DevActivityBytes = ctx.Landscape.DevBytes;
-                // Development activity is called heavy from 2 GiB of private working set: 2 ×
-                // 1024³ = 2,147,483,648 bytes.
-                s.DevActivityHeavy = s.DevActivityBytes >= 2L * 1024 * 1024 * 1024;
+                s.SetDevActivity(ctx.Landscape.DevBytes);
             }
             catch (Exception) { }
             ctx.Memory = s;

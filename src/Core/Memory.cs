@@ -27,6 +27,16 @@ namespace PCHealthCheck.Core
         public long DevActivityBytes;
         public bool DevActivityHeavy;
 
+        /// <summary>
+        /// Development activity is called heavy from 2 GiB of private working set: 2 × 1024³ =
+        /// 2,147,483,648 bytes.
+        /// </summary>
+        public void SetDevActivity(long bytes)
+        {
+            DevActivityBytes = bytes;
+            DevActivityHeavy = bytes >= 2L * 1024 * 1024 * 1024;
+        }
+
         public double CommitFraction { get { return CommitLimit == 0 ? 0 : (double)CommitTotal / CommitLimit; } }
         public double AvailableFraction { get { return TotalPhysical == 0 ? 0 : (double)AvailablePhysical / TotalPhysical; } }
 
@@ -156,8 +166,7 @@ namespace PCHealthCheck.Core
         {
             try
             {
-                s.DevActivityBytes = DevLandscape.Analyze(Reader.Take(), null, null, Rules, null, null).DevBytes;
-                s.DevActivityHeavy = s.DevActivityBytes >= 2L * 1024 * 1024 * 1024;
+                s.SetDevActivity(DevLandscape.Analyze(Reader.Take(), null, null, Rules, null, null).DevBytes);
             }
             catch (Exception ex) { Log.Write("Development activity could not be read during the observation: " + ex.Message); }
         }

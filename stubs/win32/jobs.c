@@ -203,7 +203,7 @@ static int pt_index(reg_t *r, int pid) {
     return -1;
 }
 
-static int pent_running(const pent_t *p) { return p->state != 'Z' && p->state != 'X' && p->state != 'x'; }
+static int pent_running(const pent_t *p) { return !is_gone_state(p->state); }
 
 /* Marks the running members of j in mark[] (indexes into r->pt) and records newly seen
  * descendants as members. Returns the number marked. */
@@ -467,11 +467,6 @@ EXPORT BOOL SetInformationJobObject(HANDLE job, int32_t kind, const void *data, 
     return ok;
 }
 
-/* The job a query names: a job handle this process holds, or NULL for the job this process
- * is in. */
-static void put32(unsigned char *b, size_t off, uint32_t v) { memcpy(b + off, &v, 4); }
-static void put64(unsigned char *b, size_t off, uint64_t v) { memcpy(b + off, &v, 8); }
-
 EXPORT BOOL QueryInformationJobObject(HANDLE job, int32_t kind, void *data, int32_t size, int32_t *returned) {
     reg_t r;
     if (returned) *returned = 0;
@@ -628,10 +623,9 @@ EXPORT int32_t NtQueryObject(HANDLE h, int32_t kind, void *buffer, uint32_t leng
     if (!buffer || length < need) return STATUS_INFO_LENGTH_MISMATCH;
     unsigned char *b = buffer;
     memset(b, 0, need);
-    uint16_t len16 = (uint16_t)(units * 2), max16 = (uint16_t)(units * 2 + 2);
-    memcpy(b, &len16, 2);
-    memcpy(b + 2, &max16, 2);
+    put16(b, 0, (uint16_t)(units * 2));
+    put16(b, 2, (uint16_t)(units * 2 + 2));
     put64(b, 8, (uint64_t)(uintptr_t)(b + 104));
-    for (size_t i = 0; i < units; i++) { uint16_t c = (uint16_t)type[i]; memcpy(b + 104 + 2 * i, &c, 2); }
+    for (size_t i = 0; i < units; i++) put16(b, 104 + 2 * i, (uint16_t)type[i]);
     return STATUS_SUCCESS;
 }

@@ -60,7 +60,7 @@ EXPORT BOOL GetPerformanceInfo(PERFORMANCE_INFORMATION *info, uint32_t size) {
         if (!isdigit((unsigned char)e->d_name[0])) continue;
         pstat_t st;
         int pid = atoi(e->d_name);
-        if (read_stat(pid, &st) != 0 || st.state == 'Z' || st.state == 'X') continue;
+        if (read_stat(pid, &st) != 0 || is_gone_state(st.state)) continue;
         info->ProcessCount++;
         info->ThreadCount += (uint32_t)st.threads;
         if (!is_kernel_thread(&st)) info->HandleCount += (uint32_t)count_fds(pid);

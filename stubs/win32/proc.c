@@ -150,7 +150,7 @@ int is_kernel_thread(const pstat_t *st) {
     return (st->flags & PF_KTHREAD) != 0 || st->pid == 2 || st->ppid == 2;
 }
 
-static int is_gone_state(char s) { return s == 'Z' || s == 'X' || s == 'x'; }
+int is_gone_state(char s) { return s == 'Z' || s == 'X' || s == 'x'; }
 
 int pref_alive(pref_t r) {
     pstat_t st;
@@ -490,10 +490,6 @@ static void image_name(const pstat_t *st, sysproc_t *sp) {
     else sp->units = 0;
 }
 
-static void put32(unsigned char *b, size_t off, uint32_t v) { memcpy(b + off, &v, 4); }
-static void put64(unsigned char *b, size_t off, uint64_t v) { memcpy(b + off, &v, 8); }
-static void put16(unsigned char *b, size_t off, uint16_t v) { memcpy(b + off, &v, 2); }
-
 EXPORT int32_t NtQuerySystemInformation(int32_t kind, void *buffer, uint32_t length, uint32_t *returned) {
     if (kind != 5) return STATUS_INVALID_INFO_CLASS;
     DIR *d = opendir("/proc");
@@ -681,12 +677,11 @@ EXPORT int32_t NtQueryInformationProcess(HANDLE h, int32_t kind, void *buffer, u
         if (!pref_alive(ref)) return STATUS_PROCESS_IS_TERMINATING;
         char *cmd = command_line(ref.pid);
         if (!cmd) return errno == EACCES ? STATUS_ACCESS_DENIED : STATUS_PROCESS_IS_TERMINATING;
-        size_t units = utf8_to_utf16(cmd, strlen(cmd), NULL);
-        if (units > 32766) units = 32766;
+        size_t all = utf8_to_utf16(cmd, strlen(cmd), NULL), units = all > 32766 ? 32766 : all;
         uint32_t need = (uint32_t)(16 + (units + 1) * 2);
         if (returned) *returned = need;
         if (!b || length < need) { free(cmd); return STATUS_INFO_LENGTH_MISMATCH; }
-        WCHAR *text = malloc((utf8_to_utf16(cmd, strlen(cmd), NULL) + 1) * 2);
+        WCHAR *text = malloc((all + 1) * 2);
         if (!text) { free(cmd); return STATUS_INFO_LENGTH_MISMATCH; }
         utf8_to_utf16(cmd, strlen(cmd), text);
         memset(b, 0, 16);

@@ -7,6 +7,7 @@
 
 #include <stdint.h>
 #include <stddef.h>
+#include <string.h>
 
 typedef int32_t BOOL;
 typedef void *HANDLE;
@@ -95,8 +96,14 @@ EXPORT uint32_t GetExtendedTcpTable(void *table, uint32_t *size, BOOL sort, uint
 /* GetPerformanceInfo (psapi) is declared with its struct in perf.c; EnumWindows,
  * IsWindowVisible and GetWindowThreadProcessId (user32) with the callback type in user32.c. */
 
+/* Little-endian fields of the Windows structures the library fills. */
+static inline void put16(unsigned char *b, size_t off, uint16_t v) { memcpy(b + off, &v, 2); }
+static inline void put32(unsigned char *b, size_t off, uint32_t v) { memcpy(b + off, &v, 4); }
+static inline void put64(unsigned char *b, size_t off, uint64_t v) { memcpy(b + off, &v, 8); }
+
 /* proc.c */
 int  read_stat(int pid, pstat_t *st);                  /* 0, or -1 when there is no such pid */
+int  is_gone_state(char state);                        /* a zombie or dead process */
 int  pref_alive(pref_t r);                              /* running (not a zombie) and still that instance */
 int64_t ticks_to_filetime(unsigned long long ticks);   /* start ticks as FILETIME */
 int64_t now_filetime(void);
