@@ -295,6 +295,10 @@ namespace PCHealthCheck.Core {
         private const int JobObjectBasicAccountingInformation = 1;
         private const int JobObjectBasicProcessIdList = 3;
         private const int JobObjectExtendedLimitInformation = 9;
+        // A handle list is a header of two pointers, then entries of three pointers and four
+        // 32-bit fields (40 bytes in a 64-bit process, 28 in a 32-bit one), the type index being
+        // the second of those fields.
+        private static readonly int HandleHeader = 2 * IntPtr.Size, HandleEntry = 3 * IntPtr.Size + 16, HandleTypeIndex = 3 * IntPtr.Size + 4;
         private static int jobTypeIndex = -1;
         private static readonly object Gate = new object();
 
@@ -390,8 +394,9 @@ namespace PCHealthCheck.Core {
 
         /// <summary>Reads kill-on-close and the active-process count of a job.</summary>
         public static void ReadJob(SafeKernelHandle job, JobEvidence evidence) {
-            // JOBOBJECT_EXTENDED_LIMIT_INFORMATION is 144 bytes on 64-bit Windows.
-            const int extSize = 144;
+            // JOBOBJECT_EXTENDED_LIMIT_INFORMATION is 144 bytes in a 64-bit process and 112 in a
+            // 32-bit one.
+            int extSize = IntPtr.Size == 8 ? 144 : 112;
             IntPtr buf = Marshal.AllocHGlobal(256);
             try {
                 // The buffer is zeroed first so that fields a failed query leaves untouched read
@@ -466,13 +471,12 @@ namespace PCHealthCheck.Core {
                     long count = Marshal.ReadIntPtr(buf, 0).ToInt64();
                     var list = new List<IntPtr>();
                     for (long i = 0; i < count; i++) {
-                        // Each iteration reads a 40-byte entry; the bound check below stops the
-                        // loop at the allocated size even when the reported count would run past
-                        // it.
-                        long offset = 16 + i * 40; // 40-byte entries after a 16-byte header; the type index is at +28
-                        if (offset + 40 > size) break;
+                        // Each iteration reads one entry; the bound check below stops the loop at
+                        // the allocated size even when the reported count would run past it.
+                        long offset = HandleHeader + i * HandleEntry;
+                        if (offset + HandleEntry > size) break;
                         IntPtr handle = Marshal.ReadIntPtr(buf, (int)offset);
-                        int typeIndex = Marshal.ReadInt32(buf, (int)offset + 28);
+                        int typeIndex = Marshal.ReadInt32(buf, (int)offset + HandleTypeIndex);
                         if (wantedTypeIndex <= 0 || typeIndex == wantedTypeIndex) list.Add(handle);
                     }
                     return list;
@@ -507,10 +511,10 @@ namespace PCHealthCheck.Core {
                             long count = Marshal.ReadIntPtr(buf, 0).ToInt64();
                             IntPtr wanted = probe.DangerousGetHandle();
                             for (long i = 0; i < count; i++) {
-                                int off = (int)(16 + i * 40);
-                                if (off + 40 > size) break;
+                                int off = (int)(HandleHeader + i * HandleEntry);
+                                if (off + HandleEntry > size) break;
                                 if (Marshal.ReadIntPtr(buf, off) == wanted) {
-                                    jobTypeIndex = Marshal.ReadInt32(buf, off + 28);
+                                    jobTypeIndex = Marshal.ReadInt32(buf, off + HandleTypeIndex);
                                     return jobTypeIndex;
                                 }
                             }

@@ -180,11 +180,13 @@ namespace PCHealthCheck.Core
                 if (buffer == IntPtr.Zero)
                     throw new InvalidOperationException("The process list kept changing size; it could not be read.");
 
-                // Offsets within SYSTEM_PROCESS_INFORMATION (x64):
+                // Offsets within SYSTEM_PROCESS_INFORMATION, x64 (x86 after the slash where the
+                // 4-byte pointers of a 32-bit process move them):
                 //   0  NextEntryOffset     4  NumberOfThreads     8  WorkingSetPrivateSize
-                //  32  CreateTime         56  ImageName.Length   64  ImageName.Buffer
-                //  80  UniqueProcessId    88  InheritedFromUniqueProcessId   96  HandleCount
-                //  100 SessionId          144 WorkingSetSize    200 PrivatePageCount
+                //  32  CreateTime         56  ImageName.Length   64/60  ImageName.Buffer
+                //  80/68  UniqueProcessId    88/72  InheritedFromUniqueProcessId   96/76  HandleCount
+                //  100/80 SessionId          144/104 WorkingSetSize    200/132 PrivatePageCount
+                bool x64 = IntPtr.Size == 8;
                 long offset = 0;
                 while (true)
                 {
@@ -195,13 +197,13 @@ namespace PCHealthCheck.Core
                     p.PrivateWorkingSet = Marshal.ReadInt64(e, 8);
                     p.CreateFileTime = Marshal.ReadInt64(e, 32);
                     int nameLen = (ushort)Marshal.ReadInt16(e, 56);
-                    IntPtr namePtr = Marshal.ReadIntPtr(e, 64);
-                    p.Pid = (int)Marshal.ReadIntPtr(e, 80).ToInt64();
-                    p.ParentPid = (int)Marshal.ReadIntPtr(e, 88).ToInt64();
-                    p.Handles = Marshal.ReadInt32(e, 96);
-                    p.SessionId = Marshal.ReadInt32(e, 100);
-                    p.WorkingSet = Marshal.ReadIntPtr(e, 144).ToInt64();
-                    p.PrivateCommit = Marshal.ReadIntPtr(e, 200).ToInt64();
+                    IntPtr namePtr = Marshal.ReadIntPtr(e, x64 ? 64 : 60);
+                    p.Pid = (int)Marshal.ReadIntPtr(e, x64 ? 80 : 68).ToInt64();
+                    p.ParentPid = (int)Marshal.ReadIntPtr(e, x64 ? 88 : 72).ToInt64();
+                    p.Handles = Marshal.ReadInt32(e, x64 ? 96 : 76);
+                    p.SessionId = Marshal.ReadInt32(e, x64 ? 100 : 80);
+                    p.WorkingSet = Marshal.ReadIntPtr(e, x64 ? 144 : 104).ToInt64();
+                    p.PrivateCommit = Marshal.ReadIntPtr(e, x64 ? 200 : 132).ToInt64();
                     // The name length is in bytes, so it is halved for the character count; an
                     // entry with no name is pid 0 or a kernel process, labelled by pid.
                     p.Name = namePtr != IntPtr.Zero && nameLen > 0 ? Marshal.PtrToStringUni(namePtr, nameLen / 2) : (p.Pid == 0 ? "System Idle Process" : "System");
