@@ -229,7 +229,7 @@ namespace PCHealthCheck.Core {
                 int remaining = processHandles.Count(delegate(SafeKernelHandle h) { return !Ops.HasExited(h); });
                 r.Verify(remaining == 0 ? "All " + processHandles.Count + " pinned process(es) have exited." : remaining + " of " + processHandles.Count + " process(es) are STILL RUNNING.");
 
-                bool jobEmpty = true;
+                bool jobEmpty = true, jobCounted = job != null;
                 if (job != null) {
                     // A negative count means the job's accounting could not be read; that is
                     // treated as not empty, so Success is never reported without it.
@@ -242,6 +242,9 @@ namespace PCHealthCheck.Core {
                 // The launcher handle was opened at the start for this wait; without it a reused
                 // launcher PID could be mistaken for the launcher still running.
                 bool launcherGone = Ops.WaitAllExited(new SafeKernelHandle[] { launcher }, LauncherExitWaitMs, CancellationToken.None);
+                // A job released for the orderly stop is not counted again; it is empty only once
+                // the launcher that held it has gone and kill-on-close has ended what was left.
+                if (!jobCounted) jobEmpty = launcherGone && jev.KillOnClose;
                 // Mentioning that the launcher exits only once its job is empty applies only after
                 // a confirmed orderly stop.
                 r.Verify(launcherGone ? "The launcher finished on its own" + (orderlyConfirmed ? " (it only does so once its job is empty)." : ".") : "The launcher " + t.Launcher + " is STILL running.");
