@@ -251,12 +251,12 @@ namespace PCHealthCheck.Core {
             }
         }
 
-        /// True for chain roles, console hosts, and unclassified node, bun, esbuild or git
-        /// processes.
+        /// True for chain roles other than terminals and editors, console hosts, and unclassified
+        /// node, bun, esbuild or git processes.
         public static bool IsDevelopmentProgram(ProcInfo p, ProcRole role) {
-            if (IsChain(role)) return true;
             string name = p.NameLower;
             if (role == ProcRole.Terminal) return name == "conhost.exe" || name == "openconsole.exe";
+            if (IsChain(role)) return true;
             // Only unclassified node, bun, esbuild or git count; a helper-role node process does
             // not.
             return role == ProcRole.None && (name == "node.exe" || name == "bun.exe"
