@@ -150,7 +150,9 @@ namespace PCHealthCheck.Core
                     // for the next check while an abandoned worker may still be running.
                     ctx.BindToken(token);
                     try { check.Run(ctx, local); }
-                    catch (OperationCanceledException) { }
+                    // Only a cancellation of this check's own token is a cancellation; one the
+                    // check raised by itself is a failure.
+                    catch (OperationCanceledException ex) { if (!token.IsCancellationRequested) failure = ex; }
                     catch (Exception ex) { failure = ex; }
                     finally { DiagnosticsTracker.WorkerEnded(); }
                 }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
