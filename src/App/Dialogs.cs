@@ -186,9 +186,11 @@ namespace PCHealthCheck.App {
                 log.AppendLine(line); detail.Text = Theme.CrLf(log.ToString()); detail.SelectionStart = detail.TextLength; detail.ScrollToCaret();
             });
             List<ActionResult> results = null;
+            Exception failure = null;
             try {
                 results = await Task.Run(() => engine.RunActions(selected, report, token));
             } catch (Exception ex) {
+                failure = ex;
                 log.AppendLine("Stopped with an error: " + ex.Message);
             }
             // Cleanup happens after both success and failure; running must be null again before
@@ -196,8 +198,13 @@ namespace PCHealthCheck.App {
             local.Dispose(); running = null;
             cancel.Visible = false; close.Enabled = true;
             // results stays null both when the engine returned null and when it threw; in either
-            // case no result count is shown and Applied stays false.
-            if (results == null) {
+            // case no result count is shown. After an error some actions may already have run, so
+            // Applied is set and closing the window runs the check again.
+            if (failure != null) {
+                Applied = true;
+                log.AppendLine("Some approved actions may already have been applied. Close this window to run the check again and see the current state.");
+                state.Text = "Stopped with an error. Closing this window runs the check again.";
+            } else if (results == null) {
                 log.AppendLine("Nothing was done: another operation is still running.");
                 state.Text = "Nothing was done.";
             } else {

@@ -58,10 +58,8 @@ namespace PCHealthCheck.App
                 copyTask.Font = Theme.Small;
                 copyTask.Click += delegate
                 {
-                    Theme.TryCopy(FindForm(), f.CopyableTask);
-                    // The label changes even when TryCopy has shown a clipboard error, and it is
-                    // never reset.
-                    copyTask.Text = "Copied to the clipboard";
+                    // The label changes only when the copy worked, and it is never reset.
+                    if (Theme.TryCopy(FindForm(), f.CopyableTask)) copyTask.Text = "Copied to the clipboard";
                 };
                 Controls.Add(copyTask);
             }

@@ -138,14 +138,16 @@ namespace PCHealthCheck.App
                             "   (" + Math.Max(0, seconds - elapsed) + " s left)";
             });
             ObservationResult result = null;
+            Exception failure = null;
             try
             {
-                // Any exception is logged and leaves result null, which is then reported as
-                // another operation running.
+                // Any exception is logged and leaves result null, which is then reported as a
+                // failure.
                 result = await Task.Run(() => engine.RunObservation(seconds, report, token));
             }
             catch (Exception ex)
             {
+                failure = ex;
                 Log.Write("Observation failed: " + ex);
             }
             // The source is released before the IsDisposed check so a closed form does not keep
@@ -161,7 +163,8 @@ namespace PCHealthCheck.App
             cancel.Enabled = false;
             if (result == null)
             {
-                live.Text = "Not started: another operation is running.";
+                live.Text = failure != null ? "The observation failed: " + failure.Message + " The details are in the log."
+                    : "Not started: another operation is running.";
                 return;
             }
             // A cancelled run leaves the bar where it stopped; a finished one shows it full.

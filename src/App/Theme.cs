@@ -229,17 +229,18 @@ namespace PCHealthCheck.App
             using (Graphics g = c.CreateGraphics()) return (int)Math.Round(pixels * (g.DpiX / 96.0));
         }
 
-        public static void TryCopy(IWin32Window owner, string text)
+        public static bool TryCopy(IWin32Window owner, string text)
         {
             // The text is converted to CRLF so that pasting into Windows editors keeps the line
             // breaks.
-            try { Clipboard.SetText(CrLf(text)); }
+            try { Clipboard.SetText(CrLf(text)); return true; }
             catch (Exception ex)
             {
                 // A transient clipboard lock held by another application
                 // otherwise fails without a word; say what happened.
                 MessageBox.Show(owner, "The clipboard is busy: " + ex.Message, "PC Health Check",
                                 MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return false;
             }
         }
     }
