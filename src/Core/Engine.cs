@@ -67,8 +67,8 @@ namespace PCHealthCheck.Core
             {
                 ScanId = Guid.NewGuid().ToString("N").Substring(0, 10),
                 StartedUtc = DateTime.UtcNow,
-                AppVersion = "1.1.0",
-                BuildId = "e53c691f3c17"
+                AppVersion = BuildInfo.Version,
+                BuildId = BuildInfo.BuildId
             };
 
             // The scan stops on either a user cancel or engine shutdown.
@@ -357,7 +357,7 @@ namespace PCHealthCheck.Core
                         History.RecordShutdownTest(new ShutdownTestRecord
                         {
                             ProfileId = t.ProfileId, Project = t.ProjectPath,
-                            TestedUtc = DateTime.UtcNow, AppVersion = "1.1.0 (e53c691f3c17)",
+                            TestedUtc = DateTime.UtcNow, AppVersion = BuildInfo.Version + " (" + BuildInfo.BuildId + ")",
                             Reference = reference != null ? reference.Label : "reference not recorded",
                             Method = "orderly stop through the launcher's own stop signal"
                         });
@@ -388,7 +388,7 @@ namespace PCHealthCheck.Core
                 {
                     Id = Guid.NewGuid().ToString("N").Substring(0, 10), Kind = "actions", TimeUtc = DateTime.UtcNow,
                     Headline = results.Count(r => r.Outcome == ActionOutcome.Success) + " of " + results.Count + " action(s) succeeded",
-                    AppVersion = "1.1.0 (e53c691f3c17)"
+                    AppVersion = BuildInfo.Version + " (" + BuildInfo.BuildId + ")"
                 };
                 var j = new Dictionary<string, object>
                 {
@@ -430,7 +430,7 @@ namespace PCHealthCheck.Core
                         var e = new HistoryEntry
                         {
                             Id = Guid.NewGuid().ToString("N").Substring(0, 10), Kind = "observation", TimeUtc = r.EndedUtc,
-                            Headline = r.Headline, Cancelled = r.Cancelled, AppVersion = "1.1.0 (e53c691f3c17)",
+                            Headline = r.Headline, Cancelled = r.Cancelled, AppVersion = BuildInfo.Version + " (" + BuildInfo.BuildId + ")",
                             Memory = r.Samples.LastOrDefault()
                         };
                         History.Save(e, r.ToJson());

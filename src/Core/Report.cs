@@ -54,7 +54,7 @@ namespace PCHealthCheck.Core
             return new Dictionary<string, object>
             {
                 { "report", "PC Health Check" }, { "reportFormat", 1L },
-                { "appVersion", r.AppVersion }, { "buildId", r.BuildId }, { "sourceCommit", "4221b902f2a333b155d350f604ce678719bcb064" },
+                { "appVersion", r.AppVersion }, { "buildId", r.BuildId }, { "sourceCommit", BuildInfo.SourceCommit },
                 { "scanId", r.ScanId },
                 { "startedUtc", TimeUtil.Iso(r.StartedUtc) }, { "finishedUtc", TimeUtil.Iso(r.FinishedUtc) },
                 { "finishedBrussels", TimeUtil.Display(r.FinishedUtc) }, { "timeZone", "Europe/Brussels" },
