@@ -39,7 +39,7 @@ namespace PCHealthCheck.App {
             this.engine = engine;
             // Ordinary fixes first, then rollbacks; anything that stops a program last.
             actions = scan.AllActions()
-                .OrderBy(a => a.StopsProcesses ? 2 : a.RepairId == "worktree.rollback-cleanup" ? 1 : 0)
+                .OrderBy(a => a.StopsProcesses ? 2 : a.RepairId == WorktreeRepair.RollbackId ? 1 : 0)
                 .ThenBy(a => a.Title).ToList();
 
             Label top = new Label { Dock = DockStyle.Top, Height = 58, Padding = new Padding(16, 12, 16, 0), ForeColor = Theme.Muted,
@@ -64,7 +64,7 @@ namespace PCHealthCheck.App {
 
             allFiles.LinkClicked += delegate {
                 if (running != null) { return; }
-                for (int i = 0; i < actions.Count; i++) { if (actions[i].RepairId == "worktree.apply-cleanup") { list.SetItemChecked(i, true); } }
+                for (int i = 0; i < actions.Count; i++) { if (actions[i].RepairId == WorktreeRepair.ApplyId) { list.SetItemChecked(i, true); } }
                 UpdateState();
             };
             none.LinkClicked += delegate {
@@ -72,7 +72,7 @@ namespace PCHealthCheck.App {
                 for (int i = 0; i < actions.Count; i++) { list.SetItemChecked(i, false); }
                 UpdateState();
             };
-            allFiles.Visible = actions.Any(a => a.RepairId == "worktree.apply-cleanup");
+            allFiles.Visible = actions.Any(a => a.RepairId == WorktreeRepair.ApplyId);
 
             SplitContainer split = new SplitContainer {
                 Dock = DockStyle.Fill, SplitterDistance = 400, Panel1MinSize = 240,
@@ -122,7 +122,7 @@ namespace PCHealthCheck.App {
         /// </summary>
         private static string Kind(ProposedAction a) {
             if (a.StopsProcesses) { return "[Stop]  "; }
-            if (a.RepairId == "worktree.rollback-cleanup") { return "[Roll back]  "; }
+            if (a.RepairId == WorktreeRepair.RollbackId) { return "[Roll back]  "; }
             return "[File repair]  ";
         }
 

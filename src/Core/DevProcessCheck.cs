@@ -29,7 +29,7 @@ namespace PCHealthCheck.Core
             }
         }
 
-        public string[] SupportedRepairs { get { return new string[] { "process.stop-managed-session", "process.stop-leftover-tree" }; } }
+        public string[] SupportedRepairs { get { return new string[] { ProcessStopper.StopManagedId, ProcessStopper.StopLeftoverId }; } }
 
         /// <summary>
         /// Adds findings in a fixed order: a ports warning, then uninspectable processes, then

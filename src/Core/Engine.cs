@@ -341,7 +341,7 @@ namespace PCHealthCheck.Core
         {
             switch (action.RepairId)
             {
-                case "process.stop-managed-session":
+                case ProcessStopper.StopManagedId:
                 {
                     var t = (ManagedStopTarget)action.Target;
                     var r = Stopper.StopManaged(t, token);
@@ -364,11 +364,11 @@ namespace PCHealthCheck.Core
                     }
                     return r;
                 }
-                case "process.stop-leftover-tree":
+                case ProcessStopper.StopLeftoverId:
                     return Stopper.StopLeftover((LeftoverStopTarget)action.Target, token);
-                case "worktree.apply-cleanup":
+                case WorktreeRepair.ApplyId:
                     return Repair.Apply((RepairPlan)action.Target, token);
-                case "worktree.rollback-cleanup":
+                case WorktreeRepair.RollbackId:
                     return Repair.Rollback((string)action.Target, token);
                 // Unknown repair ids are refused rather than guessed, so only the listed repairs
                 // can ever run.

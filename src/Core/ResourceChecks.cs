@@ -104,7 +104,7 @@ namespace PCHealthCheck.Core
         }
         public string[] SupportedRepairs
         {
-            get { return new string[] { "worktree.apply-cleanup", "worktree.rollback-cleanup" }; }
+            get { return new string[] { WorktreeRepair.ApplyId, WorktreeRepair.RollbackId }; }
         }
 
         public void Run(ScanContext ctx, List<Finding> findings)
