@@ -198,10 +198,9 @@ namespace PCHealthCheck.Core
             {
                 // All zero: no job-wide limits besides KILL_ON_JOB_CLOSE in the extended info below.
                 for (int i = 0; i < 144; i += 8) Marshal.WriteInt64(info, i, 0);
-                // JOBOBJECT_EXTENDED_LIMIT_INFORMATION: LimitFlags (JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE = 0x2000) at offset 16.
-                Marshal.WriteInt32(info, 16, 0x2000);
-                // 9 = JobObjectExtendedLimitInformation
-                if (!Native.SetInformationJobObject(job, 9, info, 144))
+                // JOBOBJECT_EXTENDED_LIMIT_INFORMATION: LimitFlags at offset 16.
+                Marshal.WriteInt32(info, 16, (int)Native.JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE);
+                if (!Native.SetInformationJobObject(job, Native.JobObjectExtendedLimitInformation, info, 144))
                 {
                     job.Dispose();
                     return null;

@@ -329,9 +329,9 @@ namespace PCHealthCheck.Core {
             using (worked)
             using (launch) {
                 if (worked.IsInvalid || launch.IsInvalid) {
-                    // Error 5 is access denied; any other failure is reported as the process
-                    // possibly having exited.
-                    evidence.AccessDenied = (worked.IsInvalid ? workerError : launcherError) == 5;
+                    // Access denied is reported as such; any other failure is reported as the
+                    // process possibly having exited.
+                    evidence.AccessDenied = (worked.IsInvalid ? workerError : launcherError) == Native.ERROR_ACCESS_DENIED;
                     evidence.Reason = "Windows did not allow opening the " + (worked.IsInvalid ? "worker" : "launcher")
                         + " process (" + (evidence.AccessDenied ? "access denied" : "it may have exited") + ").";
                     return null;
@@ -458,8 +458,7 @@ namespace PCHealthCheck.Core {
                 try {
                     int written;
                     int st = Native.NtQueryInformationProcess(process, ProcessHandleInformation, buf, size, out written);
-                    // STATUS_INFO_LENGTH_MISMATCH / STATUS_BUFFER_TOO_SMALL / STATUS_BUFFER_OVERFLOW
-                    if (st == unchecked((int)0xC0000004) || st == unchecked((int)0xC0000023) || st == unchecked((int)0x80000005)) {
+                    if (st == Native.STATUS_INFO_LENGTH_MISMATCH || st == Native.STATUS_BUFFER_TOO_SMALL || st == Native.STATUS_BUFFER_OVERFLOW) {
                         // Grows to at least double the size, or to the size the call reported plus
                         // 16 KiB, so a handle table that keeps growing between calls is still
                         // caught within eight attempts.
@@ -504,7 +503,7 @@ namespace PCHealthCheck.Core {
                         try {
                             int written;
                             int st = Native.NtQueryInformationProcess(self, ProcessHandleInformation, buf, size, out written);
-                            if (st == unchecked((int)0xC0000004) || st == unchecked((int)0xC0000023) || st == unchecked((int)0x80000005)) {
+                            if (st == Native.STATUS_INFO_LENGTH_MISMATCH || st == Native.STATUS_BUFFER_TOO_SMALL || st == Native.STATUS_BUFFER_OVERFLOW) {
                                 size = Math.Max(size * 2, written + (1 << 14)); continue;
                             }
                             if (st != 0) return 0;
@@ -567,10 +566,10 @@ namespace PCHealthCheck.Core {
             if (h.IsInvalid) {
                 int e = Marshal.GetLastWin32Error();
                 h.Dispose();
-                // Error 87 (invalid parameter) is what OpenProcess returns for a PID that no
-                // longer exists.
-                if (e == 87) error = id.Name + " PID " + id.Pid + " is no longer running.";
-                else if (e == 5) error = "Windows denied access to " + id.Name + " PID " + id.Pid + ".";
+                // An invalid parameter is what OpenProcess reports for a PID that no longer
+                // exists.
+                if (e == Native.ERROR_INVALID_PARAMETER) error = id.Name + " PID " + id.Pid + " is no longer running.";
+                else if (e == Native.ERROR_ACCESS_DENIED) error = "Windows denied access to " + id.Name + " PID " + id.Pid + ".";
                 else error = "Could not open " + id.Name + " PID " + id.Pid + " (Windows error " + e + ").";
                 return null;
             }

@@ -171,7 +171,7 @@ namespace PCHealthCheck.Core
                     if (status == 0) break;
                     Marshal.FreeHGlobal(buffer); buffer = IntPtr.Zero;
 
-                    if (status != unchecked((int)0xC0000004)) // STATUS_INFO_LENGTH_MISMATCH
+                    if (status != Native.STATUS_INFO_LENGTH_MISMATCH)
                         throw new InvalidOperationException("Windows refused to list processes (status 0x" + status.ToString("X8") + ").");
                     // Grows to at least double, or to what Windows reported plus 256 KB of
                     // headroom for processes started before the next call.
@@ -302,7 +302,7 @@ namespace PCHealthCheck.Core
             // The PEB offsets below are the 64-bit layout, so a 32-bit build reads nothing rather
             // than the wrong fields.
             if (!Environment.Is64BitProcess) return null;
-            using (SafeKernelHandle h = Native.OpenProcess(0x0400 /* PROCESS_QUERY_INFORMATION */ | 0x0010 /* PROCESS_VM_READ */, false, pid))
+            using (SafeKernelHandle h = Native.OpenProcess(Native.PROCESS_QUERY_INFORMATION | Native.PROCESS_VM_READ, false, pid))
             {
                 if (h.IsInvalid) return null;
                 long created, exited, kernel, user;
