@@ -96,30 +96,25 @@ namespace PCHealthCheck.App
             // This string must match the caption drawn in OnPaint, or the measured height and the
             // painted text will differ.
             string caption = finding.Section.ToUpperInvariant() + "   |   measured " + TimeUtil.Display(finding.MeasuredAtUtc);
-            captionRect = new Rectangle(inset, y, text, TextRenderer.MeasureText(caption, Theme.Section, new Size(text, 0),
-                TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height);
+            captionRect = new Rectangle(inset, y, text, TextRenderer.MeasureText(caption, Theme.Section, new Size(text, 0), Wrap).Height);
             y = captionRect.Bottom + S(2);
 
-            titleRect = new Rectangle(inset, y, text, TextRenderer.MeasureText(finding.Title, Theme.Bold, new Size(text, 0),
-                TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height);
+            titleRect = new Rectangle(inset, y, text, TextRenderer.MeasureText(finding.Title, Theme.Bold, new Size(text, 0), Wrap).Height);
             y = titleRect.Bottom + S(4);
 
-            summaryRect = new Rectangle(inset, y, text, TextRenderer.MeasureText(finding.Summary ?? "", Theme.Base, new Size(text, 0),
-                TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height);
+            summaryRect = new Rectangle(inset, y, text, TextRenderer.MeasureText(finding.Summary ?? "", Theme.Base, new Size(text, 0), Wrap).Height);
             y = summaryRect.Bottom + S(6);
 
             // The optional lines take no height or gap when empty; OnPaint uses a height of zero
             // to skip them.
             string next = NextText;
             nextRect = new Rectangle(inset, y, text, next.Length == 0 ? 0 :
-                TextRenderer.MeasureText(next, Theme.Base, new Size(text, 0),
-                    TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height);
+                TextRenderer.MeasureText(next, Theme.Base, new Size(text, 0), Wrap).Height);
             if (next.Length > 0) y = nextRect.Bottom + S(6);
 
             string fix = FixText;
             fixRect = new Rectangle(inset, y, text, fix.Length == 0 ? 0 :
-                TextRenderer.MeasureText(fix, Theme.Small, new Size(text, 0),
-                    TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height);
+                TextRenderer.MeasureText(fix, Theme.Small, new Size(text, 0), Wrap).Height);
             if (fix.Length > 0) y = fixRect.Bottom + S(6);
 
             toggle.Location = new Point(inset - S(2), y);
@@ -182,18 +177,13 @@ namespace PCHealthCheck.App
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
 
             string caption = finding.Section.ToUpperInvariant() + "   |   measured " + TimeUtil.Display(finding.MeasuredAtUtc);
-            TextRenderer.DrawText(g, caption, Theme.Section, captionRect, Theme.Muted,
-                TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
-            TextRenderer.DrawText(g, finding.Title, Theme.Bold, titleRect, Theme.Text,
-                TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
-            TextRenderer.DrawText(g, finding.Summary ?? "", Theme.Base, summaryRect, Theme.Text,
-                TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+            TextRenderer.DrawText(g, caption, Theme.Section, captionRect, Theme.Muted, Wrap);
+            TextRenderer.DrawText(g, finding.Title, Theme.Bold, titleRect, Theme.Text, Wrap);
+            TextRenderer.DrawText(g, finding.Summary ?? "", Theme.Base, summaryRect, Theme.Text, Wrap);
             if (nextRect.Height > 0)
-                TextRenderer.DrawText(g, NextText, Theme.Base, nextRect, Theme.Muted,
-                    TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                TextRenderer.DrawText(g, NextText, Theme.Base, nextRect, Theme.Muted, Wrap);
             if (fixRect.Height > 0)
-                TextRenderer.DrawText(g, FixText, Theme.Small, fixRect, Theme.Accent,
-                    TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                TextRenderer.DrawText(g, FixText, Theme.Small, fixRect, Theme.Accent, Wrap);
         }
     }
 }
