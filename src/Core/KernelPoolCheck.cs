@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace PCHealthCheck.Core
 {
@@ -30,8 +31,8 @@ namespace PCHealthCheck.Core
                 if (land.Groups.Count == 0) return "No development or test activity was running at the time.";
                 // Lists at most the four largest groups by private working set, largest first.
                 return (s.DevActivityHeavy ? "Substantial" : "Some") + " development/test activity was running: " +
-                       string.Join("; ", System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(land.Groups, g2 => g2.PrivateWorkingSet), 4),
-                           g => g.KindLabel + " in " + g.Where + " about " + Fmt.Bytes(g.PrivateWorkingSet))) + ".";
+                       string.Join("; ", land.Groups.OrderByDescending(g => g.PrivateWorkingSet).Take(4)
+                           .Select(g => g.KindLabel + " in " + g.Where + " about " + Fmt.Bytes(g.PrivateWorkingSet))) + ".";
             }
             catch (Exception) { return "Development activity could not be determined."; }
         }
@@ -110,7 +111,7 @@ namespace PCHealthCheck.Core
                 f.Evidence.Add("Earlier measurements by this tool (newest last):");
                 // Shows the last five stored samples, oldest first. Samples from a different boot
                 // are marked, since their values are not directly comparable.
-                foreach (MemorySample m in System.Linq.Enumerable.Skip(series, Math.Max(0, series.Count - 5)))
+                foreach (MemorySample m in series.Skip(Math.Max(0, series.Count - 5)))
                     f.Evidence.Add("  " + TimeUtil.Display(m.TakenUtc) + "  available " + Fmt.Gb(m.AvailablePhysical) + ", committed " + Fmt.Gb(m.CommitTotal) +
                                    (m.DevActivityHeavy ? "  (heavy development activity)" : "") + (m.SameBoot(s) ? "" : "  [before a restart]"));
             }
