@@ -320,36 +320,36 @@ namespace PCHealthCheck.Core {
         public virtual SafeKernelHandle OpenOwnedJob(ProcIdentity launcher, ProcIdentity worker, out JobEvidence evidence) {
             evidence = new JobEvidence();
             if (launcher == null || worker == null) { evidence.Reason = "Launcher or worker process is not known."; return null; }
-            var worked = Native.OpenProcess(Native.PROCESS_QUERY_LIMITED_INFORMATION, false, worker.Pid);
+            var workerProcess = Native.OpenProcess(Native.PROCESS_QUERY_LIMITED_INFORMATION, false, worker.Pid);
             // The last error is captured straight after each OpenProcess, since the next native
             // call would overwrite it.
             int workerError = Marshal.GetLastWin32Error();
-            var launch = Native.OpenProcess(Native.PROCESS_QUERY_INFORMATION | Native.PROCESS_DUP_HANDLE, false, launcher.Pid);
+            var launcherProcess = Native.OpenProcess(Native.PROCESS_QUERY_INFORMATION | Native.PROCESS_DUP_HANDLE, false, launcher.Pid);
             int launcherError = Marshal.GetLastWin32Error();
-            using (worked)
-            using (launch) {
-                if (worked.IsInvalid || launch.IsInvalid) {
+            using (workerProcess)
+            using (launcherProcess) {
+                if (workerProcess.IsInvalid || launcherProcess.IsInvalid) {
                     // Access denied is reported as such; any other failure is reported as the
                     // process possibly having exited.
-                    evidence.AccessDenied = (worked.IsInvalid ? workerError : launcherError) == Native.ERROR_ACCESS_DENIED;
-                    evidence.Reason = "Windows did not allow opening the " + (worked.IsInvalid ? "worker" : "launcher")
+                    evidence.AccessDenied = (workerProcess.IsInvalid ? workerError : launcherError) == Native.ERROR_ACCESS_DENIED;
+                    evidence.Reason = "Windows did not allow opening the " + (workerProcess.IsInvalid ? "worker" : "launcher")
                         + " process (" + (evidence.AccessDenied ? "access denied" : "it may have exited") + ").";
                     return null;
                 }
                 // Creation times are compared so that a reused PID is never mistaken for the
                 // recorded worker or launcher.
-                if (!ProcessOps.SameProcess(worked, worker) || !ProcessOps.SameProcess(launch, launcher)) {
+                if (!ProcessOps.SameProcess(workerProcess, worker) || !ProcessOps.SameProcess(launcherProcess, launcher)) {
                     evidence.Reason = "A process id now belongs to a different process than the one inspected."; return null;
                 }
                 // Passing a null job handle asks Windows whether the worker is in any job at all;
                 // this is recorded for the evidence only.
                 using (var none = new SafeKernelHandle(IntPtr.Zero, false)) {
                     bool anyJob;
-                    evidence.WorkerInSomeJob = Native.IsProcessInJob(worked, none, out anyJob) && anyJob;
+                    evidence.WorkerInSomeJob = Native.IsProcessInJob(workerProcess, none, out anyJob) && anyJob;
                 }
                 int jobType = JobTypeIndex();
                 if (jobType <= 0) { evidence.Reason = "Could not identify Job Object handles on this Windows version."; return null; }
-                var handles = ListHandles(launch, jobType);
+                var handles = ListHandles(launcherProcess, jobType);
                 if (handles == null) { evidence.Reason = "Windows did not allow listing the launcher's handles."; return null; }
                 SafeKernelHandle owned = null;
                 int inWorker = 0, inBoth = 0;
@@ -357,18 +357,18 @@ namespace PCHealthCheck.Core {
                     SafeKernelHandle dup;
                     // Handles that cannot be duplicated into this process are skipped rather than
                     // failing the whole search.
-                    if (!Native.DuplicateHandle(launch, remote, Native.GetCurrentProcess(), out dup, 0, false, Native.DUPLICATE_SAME_ACCESS))
+                    if (!Native.DuplicateHandle(launcherProcess, remote, Native.GetCurrentProcess(), out dup, 0, false, Native.DUPLICATE_SAME_ACCESS))
                         continue;
                     bool kept = false;
                     try {
                         if (dup.IsInvalid || !IsJobObject(dup)) continue;
                         evidence.JobHandlesHeldByLauncher++;
                         bool hasWorker;
-                        if (!Native.IsProcessInJob(worked, dup, out hasWorker) || !hasWorker) continue;
+                        if (!Native.IsProcessInJob(workerProcess, dup, out hasWorker) || !hasWorker) continue;
                         bool hasLauncher;
                         // A job that also contains the launcher is an enclosing job, not one the
                         // launcher created for the worker, so it does not count as ownership.
-                        if (!Native.IsProcessInJob(launch, dup, out hasLauncher) || hasLauncher) { inBoth++; continue; }
+                        if (!Native.IsProcessInJob(launcherProcess, dup, out hasLauncher) || hasLauncher) { inBoth++; continue; }
                         inWorker++;
                         // Only the first matching job is kept; every other duplicate is closed in
                         // the finally block below.

@@ -125,27 +125,27 @@ namespace PCHealthCheck.Core {
                         continue;
                     }
 
-                    ProcRole r2 = Rules.Classify(p);
-                    string why2 = null;
+                    ProcRole role = Rules.Classify(p);
+                    string why = null;
                     // Checks run from strictest to weakest: protected or helper processes, other
                     // sessions, non-development programs, then unreviewed processes.
-                    if (r2 == ProcRole.Protected || RoleRules.IsHelper(r2)) why2 = "is protected or an intentional helper";
-                    else if (p.SessionId != now.CurrentSessionId) why2 = "belongs to another Windows session (services are never stopped)";
-                    else if (!RoleRules.IsDevelopmentProgram(p, r2)) why2 = "is not a development process, so this tool will not end the job it is in";
+                    if (role == ProcRole.Protected || RoleRules.IsHelper(role)) why = "is protected or an intentional helper";
+                    else if (p.SessionId != now.CurrentSessionId) why = "belongs to another Windows session (services are never stopped)";
+                    else if (!RoleRules.IsDevelopmentProgram(p, role)) why = "is not a development process, so this tool will not end the job it is in";
                     else if (!okSet.Contains(Key(p.Identity))) {
                         // A process the user did not review is accepted only when its PID lies in
                         // the worker's current tree, as taken from the same snapshot.
                         if (taskTree.Contains(p.Pid)) {
                             noted.Add(p.Name + " PID " + p.Pid);   // started by the task after review; allowed
-                        } else why2 = "was not part of the session you reviewed and was not started by it";
+                        } else why = "was not part of the session you reviewed and was not started by it";
                     }
                     // One disqualified process refuses the whole action; no partial stop is
                     // attempted on a job with foreign contents.
-                    if (why2 != null) {
+                    if (why != null) {
                         h.Dispose();
                         r.RescanNeeded = true;
                         return r.Finish(ActionOutcome.Refused, "Nothing was stopped: the launcher's job contains " + p.Describe() +
-                            ", which " + why2 + ". Run the check again.");
+                            ", which " + why + ". Run the check again.");
                     }
                     processHandles.Add(h);
                     pinned.Add(p);
@@ -180,8 +180,8 @@ namespace PCHealthCheck.Core {
                         orderlyDone = Ops.WaitAllExited(processHandles, GracefulWaitMs, token);
                         if (orderlyDone) orderlyConfirmed = true;
                         else if (token.IsCancellationRequested) {
-                            int runningNow = processHandles.Count(delegate(SafeKernelHandle h) { return Ops.HasExited(h); });
-                            return r.Finish(ActionOutcome.Cancelled, "The launcher was asked to stop, then you cancelled before the result was confirmed. " + runningNow + " of " + processHandles.Count + " process(es) had exited. Run the check again to see the current state.");
+                            int exitedNow = processHandles.Count(delegate(SafeKernelHandle h) { return Ops.HasExited(h); });
+                            return r.Finish(ActionOutcome.Cancelled, "The launcher was asked to stop, then you cancelled before the result was confirmed. " + exitedNow + " of " + processHandles.Count + " process(es) had exited. Run the check again to see the current state.");
                         } else r.Step("The orderly stop did not finish within " + (GracefulWaitMs / 1000) + " seconds.");
                     } else r.Step("Orderly stop not available: " + serr);
                 } else r.Step("This launcher has no out-of-band stop signal (it is normally stopped with Ctrl+C in its own terminal).");
@@ -192,10 +192,10 @@ namespace PCHealthCheck.Core {
                     // termination is never left half reported.
                     if (token.IsCancellationRequested) return r.Finish(ActionOutcome.Cancelled, requested ? "The launcher was asked to stop and had not finished; you cancelled before a forced stop was attempted. Run the check again to see the current state." : "Cancelled before anything was stopped.");
                     if (job == null) {
-                        JobEvidence jev2;
+                        JobEvidence recheck;
                         // Ownership is verified a second time here; if the launcher or worker has
                         // changed meanwhile, no job is terminated.
-                        job = Inspector.OpenOwnedJob(t.Launcher, t.Worker, out jev2);
+                        job = Inspector.OpenOwnedJob(t.Launcher, t.Worker, out recheck);
                         if (job == null) {
                             // Verification is no longer possible. Give the processes a few
                             // more seconds: if every pinned process has exited, report that
@@ -207,11 +207,11 @@ namespace PCHealthCheck.Core {
                             if (orderlyDone) orderlyConfirmed = requested;
                             else {
                                 r.RescanNeeded = true;
-                                int running2 = processHandles.Count(delegate(SafeKernelHandle h) { return !Ops.HasExited(h); });
+                                int stillRunning = processHandles.Count(delegate(SafeKernelHandle h) { return !Ops.HasExited(h); });
                                 // Partial when the launcher was asked to stop, since something may
                                 // already have been stopped; Refused when nothing at all was
                                 // requested.
-                                return r.Finish(requested ? ActionOutcome.Partial : ActionOutcome.Refused, "No forced stop was attempted because ownership could not be verified again (" + jev2.Reason + "). " + running2 + " of " + processHandles.Count + " process(es) are still running. Run the check again.");
+                                return r.Finish(requested ? ActionOutcome.Partial : ActionOutcome.Refused, "No forced stop was attempted because ownership could not be verified again (" + recheck.Reason + "). " + stillRunning + " of " + processHandles.Count + " process(es) are still running. Run the check again.");
                             }
                         }
                     }

@@ -227,8 +227,8 @@ namespace PCHealthCheck.Core
             foreach (var f in rep.Required)
             {
                 if (f.State == FileState.Match || f.State == FileState.MatchVariant) continue;
-                // When State is KnownOutdated, Outdated is never null, because line 85 or 91 set
-                // that state only when a known version was found.
+                // When State is KnownOutdated, Outdated is never null, because Inspect sets that
+                // state only when a known version was found.
                 if (f.State == FileState.KnownOutdated && !f.Outdated.Repairable)
                 {
                     plan.Blockers.Add(f.Ref.Path + " is an older version that the reference file cannot simply replace: " + f.Outdated.Note);
@@ -240,7 +240,7 @@ namespace PCHealthCheck.Core
                     continue;
                 }
                 // A missing dependency adds a blocker without skipping this file. The change is
-                // still built, but line 240 later discards it.
+                // still built, but the blocker check at the end discards it.
                 foreach (var req in f.Ref.Requires)
                     if (!File.Exists(Path.Combine(rep.Wt.Path, req.Replace('/', '\\'))))
                         plan.Blockers.Add("The reference " + f.Ref.Path + " needs " + req + ", which this working copy does not have.");
@@ -332,8 +332,8 @@ namespace PCHealthCheck.Core
                     // Trailing spaces or tabs are dropped so the comma sits right after the value,
                     // for example `"b": "x"  ` becomes `"b": "x",`.
                     string before = text.Substring(0, fileEnd).TrimEnd(' ', '\t') + ",";
-                    string after2 = text.Substring(fileEnd);
-                    text = before + eol + inserted + after2;
+                    string rest = text.Substring(fileEnd);
+                    text = before + eol + inserted + rest;
                 }
                 added[s.Ref.Name] = s.Ref.Expected;
             }
@@ -341,14 +341,14 @@ namespace PCHealthCheck.Core
             // Prove, before writing, that only the new entries changed: the
             // re-parsed "before" and "after" documents must be identical except
             // for the names we added.
-            object before2, afterDoc;
+            object beforeDoc, afterDoc;
             // Both texts are parsed without the BOM, because it was skipped when decoding.
-            if (!Json.TryParse(original, out before2) || !Json.TryParse(text, out afterDoc))
+            if (!Json.TryParse(original, out beforeDoc) || !Json.TryParse(text, out afterDoc))
             {
                 plan.Blockers.Add("The edited package.json would not be valid JSON.");
                 return;
             }
-            var bo = Json.Obj(before2);
+            var bo = Json.Obj(beforeDoc);
             var bs = Json.Obj(Json.Get(bo, "scripts"));
             if (bs == null) { plan.Blockers.Add("package.json has no \"scripts\" section."); return; }
             // Each added command is applied to the parsed original. If the text edit touched
