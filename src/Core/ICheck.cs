@@ -12,9 +12,9 @@ namespace PCHealthCheck.Core {
         string Version { get; }
         string Title { get; }
         /// <summary>
-        /// The letter is shown to the user, so changing it changes what they see and refer to.
+        /// The section name is shown to the user, so changing it changes what they see and refer to.
         /// </summary>
-        string Section { get; }          // letter shown to the user: C, D, E, F, G, I
+        string Section { get; }          // section name shown to the user, such as "Memory"
         string Detection { get; }        // one line: how it decides something is wrong
         /// <summary>
         /// An id listed here must have an implemented repair; an empty array marks the check as
