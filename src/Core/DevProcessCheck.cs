@@ -206,8 +206,7 @@ namespace PCHealthCheck.Core
             // only for Next.js dev servers and previews.
             if (g.Kind == DevKind.DevServer || g.Kind == DevKind.Preview)
             {
-                bool srv;
-                f.Evidence.Add("1. Cleanup source verified: " + SourceStatus(ctx, g, out srv));
+                f.Evidence.Add("1. Cleanup source verified: " + SourceStatus(ctx, g, out _));
                 f.Evidence.Add("2. Running process ownership verified: " + OwnershipStatus(g));
                 f.Evidence.Add("3. Shutdown behaviour tested: " + ShutdownStatus(ctx, g));
                 f.Evidence.Add("");

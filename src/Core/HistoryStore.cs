@@ -530,7 +530,7 @@ namespace PCHealthCheck.Core {
             try {
                 int ignore;
                 if (Native.NtQueryObject(handle, ObjectTypeInformation, buf, 1024, out ignore) != 0) return false;
-                ushort nameLength = unchecked((ushort)Marshal.ReadInt16(buf, 0));
+                ushort nameLength = (ushort)Marshal.ReadInt16(buf, 0);
                 // The type name is a counted string whose buffer pointer sits one pointer-width
                 // after the start, past the two 16-bit length fields and padding.
                 IntPtr namePtr = Marshal.ReadIntPtr(buf, IntPtr.Size); // Buffer follows Length (+Maximum)

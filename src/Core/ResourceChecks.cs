@@ -243,8 +243,8 @@ namespace PCHealthCheck.Core
                     // ActiveUseNote returns null when no running development group uses this
                     // folder. The note only explains the situation to the user; it does not remove
                     // the action.
-                    string using_ = ActiveUseNote(ctx, r.Wt);
-                    ProposedAction action = WorktreeRepair.ProposeApply(r.Plan, using_);
+                    string activeUseNote = ActiveUseNote(ctx, r.Wt);
+                    ProposedAction action = WorktreeRepair.ProposeApply(r.Plan, activeUseNote);
                     action.FindingKey = f.Key;
                     f.Actions.Add(action);
                 }
