@@ -191,16 +191,15 @@ namespace PCHealthCheck.Core
             SafeKernelHandle job = Native.CreateJobObject(IntPtr.Zero, null);
             // An invalid handle is not an error: the runner carries on without a job.
             if (job.IsInvalid) { job.Dispose(); return null; }
-            // 144 bytes is the size this code uses for the extended limit structure; the loop
-            // zeroes it in 8-byte steps.
-            IntPtr info = Marshal.AllocHGlobal(144);
+            // The loop zeroes the extended limit structure in 8-byte steps.
+            IntPtr info = Marshal.AllocHGlobal(Native.JobExtendedLimitSize);
             try
             {
                 // All zero: no job-wide limits besides KILL_ON_JOB_CLOSE in the extended info below.
-                for (int i = 0; i < 144; i += 8) Marshal.WriteInt64(info, i, 0);
+                for (int i = 0; i < Native.JobExtendedLimitSize; i += 8) Marshal.WriteInt64(info, i, 0);
                 // JOBOBJECT_EXTENDED_LIMIT_INFORMATION: LimitFlags at offset 16.
                 Marshal.WriteInt32(info, 16, (int)Native.JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE);
-                if (!Native.SetInformationJobObject(job, Native.JobObjectExtendedLimitInformation, info, 144))
+                if (!Native.SetInformationJobObject(job, Native.JobObjectExtendedLimitInformation, info, Native.JobExtendedLimitSize))
                 {
                     job.Dispose();
                     return null;

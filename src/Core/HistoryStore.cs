@@ -394,16 +394,13 @@ namespace PCHealthCheck.Core {
 
         /// <summary>Reads kill-on-close and the active-process count of a job.</summary>
         public static void ReadJob(SafeKernelHandle job, JobEvidence evidence) {
-            // JOBOBJECT_EXTENDED_LIMIT_INFORMATION is 144 bytes in a 64-bit process and 112 in a
-            // 32-bit one.
-            int extSize = IntPtr.Size == 8 ? 144 : 112;
             IntPtr buf = Marshal.AllocHGlobal(256);
             try {
                 // The buffer is zeroed first so that fields a failed query leaves untouched read
                 // as zero rather than leftover heap data.
                 for (int i = 0; i < 256; i += 8) Marshal.WriteInt64(buf, i, 0);
                 int ret;
-                if (Native.QueryInformationJobObject(job, JobObjectExtendedLimitInformation, buf, extSize, out ret))
+                if (Native.QueryInformationJobObject(job, JobObjectExtendedLimitInformation, buf, Native.JobExtendedLimitSize, out ret))
                     evidence.KillOnClose = (Marshal.ReadInt32(buf, 16) & Native.JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE) != 0;
                 if (Native.QueryInformationJobObject(job, JobObjectBasicAccountingInformation, buf, 48, out ret))
                     evidence.ActiveProcesses = Marshal.ReadInt32(buf, 40);

@@ -41,6 +41,11 @@ namespace PCHealthCheck.Core {
         public const int JobObjectBasicAccountingInformation = 1;
         public const int JobObjectBasicProcessIdList = 3;
         public const int JobObjectExtendedLimitInformation = 9;
+        /// <summary>
+        /// JOBOBJECT_EXTENDED_LIMIT_INFORMATION is 144 bytes in a 64-bit process and 112 in a
+        /// 32-bit one.
+        /// </summary>
+        public static readonly int JobExtendedLimitSize = IntPtr.Size == 8 ? 144 : 112;
 
         /// <summary>
         /// Takes a raw IntPtr because SafeKernelHandle.ReleaseHandle calls it with the underlying
